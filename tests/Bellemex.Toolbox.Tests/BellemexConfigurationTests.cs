@@ -26,10 +26,11 @@ namespace Bellemex.Toolbox.Tests
 		public void CommandLineParametersAreReadBackAndBeatFiles()
 		{
 			string yaml = Write("app.yaml", "port: 80\nname: file\n");
-			var configuration = new BellemexConfiguration(new[] { "--Port=9000", "--yaml", yaml, "--Name", "cli" });
+			var configuration = new BellemexConfiguration(new[] { "--Port=9000", "--yaml", yaml, "--Name", "cli", "--verbose" });
 
 			Assert.Equal(9000, configuration.GetValue<int>("port"));
 			Assert.Equal("cli", configuration.GetValue<string>("NAME"));
+			Assert.True(configuration.GetValue<bool>("verbose"));
 			Assert.False(configuration.GetValue<bool>("quiet"));
 		}
 
@@ -117,6 +118,9 @@ namespace Bellemex.Toolbox.Tests
 			[ConfigurationMap("Mode")]
 			public Mode Mode { get; set; }
 
+			[ParameterMap("--verbose")]
+			public bool Verbose { get; set; }
+
 			[ConfigurationMap("Ports")]
 			public List<int> Ports { get; set; } = new();
 
@@ -129,7 +133,7 @@ namespace Bellemex.Toolbox.Tests
 		{
 			string yaml = Write("app.yaml", "database:\n  host: yaml\n  port: 1\n  name: yamlname\nmode: fast\nports: [1, 2]\nservers:\n  - host: one\n  - host: two\n");
 			string json = Write("app.json", "{\"database\": {\"name\": \"jsonname\"}, \"timeout\": 30}");
-			var configuration = new BellemexConfiguration(new[] { "--host", "cli", "--yaml", yaml, "--json", json })
+			var configuration = new BellemexConfiguration(new[] { "--host", "cli", "--verbose", "--yaml", yaml, "--json", json })
 				.AddEnvironmentVariables(new Dictionary<string, string> { ["APP_HOST"] = "env", ["APP_PORT"] = "2" });
 
 			var settings = configuration.Get<Settings>();
@@ -139,6 +143,7 @@ namespace Bellemex.Toolbox.Tests
 			Assert.Equal("yamlname", settings.Name);
 			Assert.Equal(30, settings.Timeout);
 			Assert.Equal(Mode.Fast, settings.Mode);
+			Assert.True(settings.Verbose);
 			Assert.Equal(new List<int> { 1, 2 }, settings.Ports);
 			Assert.Equal(new[] { "one", "two" }, settings.Servers.ConvertAll(s => s.Host));
 		}
