@@ -1,0 +1,11 @@
+namespace Bellemex.Toolbox.Example
+{
+	/// <summary>
+	/// The environment a program runs in.
+	/// </summary>
+	public enum RunMode
+	{
+		Development,
+		Production
+	}
+}
