@@ -122,7 +122,7 @@ namespace Bellemex.Toolbox.Configuration
 
 			// CLI arguments take precedence as direct overrides
 			if (_cliParameters.TryGetValue(normalizedName, out var cliValue) &&
-				TryConvertValue(cliValue.Length == 0 && typeof(T) == typeof(bool) ? bool.TrueString : cliValue, typeof(T), out var converted))
+				TryConvertCliValue(cliValue, typeof(T), out var converted))
 			{
 				return (T)converted!;
 			}
@@ -377,7 +377,7 @@ namespace Bellemex.Toolbox.Configuration
 				{
 					var argName = NormalizeCliArgumentName(paramMapAttr.ArgumentName.TrimStart('-'));
 					if (_cliParameters.TryGetValue(argName, out var cliValue) &&
-						TryConvertValue(cliValue.Length == 0 && prop.PropertyType == typeof(bool) ? bool.TrueString : cliValue, prop.PropertyType, out var converted))
+						TryConvertCliValue(cliValue, prop.PropertyType, out var converted))
 					{
 						valueToSet = converted;
 						fromCli = true;
@@ -663,6 +663,14 @@ namespace Bellemex.Toolbox.Configuration
 			{
 				return false;
 			}
+		}
+
+		/// <summary>
+		/// Converts a CLI value to the target type; a bare --flag reads as true for a bool target.
+		/// </summary>
+		private bool TryConvertCliValue(string cliValue, Type targetType, out object? result)
+		{
+			return TryConvertValue(cliValue.Length == 0 && targetType == typeof(bool) ? bool.TrueString : cliValue, targetType, out result);
 		}
 
 		/// <summary>
