@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Bellemex.Toolbox.Configuration;
 using Xunit;
@@ -63,16 +64,30 @@ namespace Bellemex.Toolbox.Tests
 			Assert.Equal(5432, configuration.GetValue<int>("Database.Port"));
 			Assert.Equal("two", configuration.GetValue<string>("Servers[1].Host"));
 			Assert.Equal("b", configuration.GetValue<string>("tags[1]"));
+			Assert.Equal(new List<string> { "a", "b" }, configuration.GetValue<List<string>>("tags"));
 			Assert.Null(configuration.GetValue<string>("Servers[2].Host"));
 		}
 
 		[Fact]
 		public void JsonFileGivesNumbersBooleansObjectsAndArrays()
 		{
-			string json = Write("app.json", "{\"database\": {\"port\": 5432, \"ssl\": true}, \"servers\": [{\"host\": \"one\"}, {\"host\": \"two\"}]}");
+			string json = Write("app.json", "{\"database\": {\"port\": 5432, \"ssl\": true}, \"servers\": [{\"host\": \"one\"}, {\"host\": \"two\"}], \"ports\": [1, 2], \"ratio\": 1.5}");
 			var configuration = new BellemexConfiguration().AddJsonFile(json);
+			var decimalComma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+			decimalComma.NumberFormat.NumberDecimalSeparator = ",";
+			var previous = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = decimalComma;
+			try
+			{
+				Assert.Equal(1.5, configuration.GetValue<double>("ratio"));
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = previous;
+			}
 
 			Assert.Equal(5432, configuration.GetValue<int>("Database.Port"));
+			Assert.Equal(new List<int> { 1, 2 }, configuration.GetValue<List<int>>("ports"));
 			Assert.True(configuration.GetValue<bool>("Database.Ssl"));
 			Assert.Equal("two", configuration.GetValue<string>("Servers[1].Host"));
 			Assert.Throws<BellemexConfigurationException>(() => configuration.AddJsonFile(Write("broken.json", "{")));
@@ -152,9 +167,11 @@ namespace Bellemex.Toolbox.Tests
 		public void GetRequiredValueThrowsWhenMissingOrEmpty()
 		{
 			var configuration = new BellemexConfiguration()
-				.AddEnvironmentVariables(new Dictionary<string, string> { ["present"] = "yes", ["empty"] = "" });
+				.AddEnvironmentVariables(new Dictionary<string, string> { ["present"] = "yes", ["empty"] = "", ["zero"] = "0" });
 
 			Assert.Equal("yes", configuration.GetRequiredValue<string>("present"));
+			Assert.Equal(0, configuration.GetRequiredValue<int>("zero"));
+			Assert.Throws<BellemexConfigurationException>(() => configuration.GetRequiredValue<int>("missing"));
 			Assert.Throws<BellemexConfigurationException>(() => configuration.GetRequiredValue<string>("empty"));
 			Assert.Throws<BellemexConfigurationException>(() => configuration.GetRequiredValue<string>("missing"));
 		}

@@ -137,14 +137,14 @@ namespace Bellemex.Toolbox.Configuration
 			// Search in YAML document by normalized path
 			string normalizedPath = NormalizePath(name);
 			var yamlValue = GetValueFromDocument(_yamlContent, normalizedPath);
-			if (yamlValue != null && TryConvertValue(yamlValue.ToString(), typeof(T), out var yamlConverted))
+			if (yamlValue != null && TryConvertValue(yamlValue, typeof(T), out var yamlConverted))
 			{
 				return (T)yamlConverted!;
 			}
 
 			// Then JSON
 			var jsonValue = GetValueFromDocument(_jsonContent, normalizedPath);
-			if (jsonValue != null && TryConvertValue(jsonValue.ToString(), typeof(T), out var jsonConverted))
+			if (jsonValue != null && TryConvertValue(jsonValue, typeof(T), out var jsonConverted))
 			{
 				return (T)jsonConverted!;
 			}
@@ -158,7 +158,7 @@ namespace Bellemex.Toolbox.Configuration
 		public T GetRequiredValue<T>(string name)
 		{
 			var value = GetValue<T>(name);
-			if (value is null || (value is string s && string.IsNullOrEmpty(s)))
+			if (value is null || (value is string s && string.IsNullOrEmpty(s)) || GetValue<string>(name) is null)
 			{
 				throw new BellemexConfigurationException($"Required configuration value '{name}' was not found.");
 			}
@@ -631,7 +631,7 @@ namespace Bellemex.Toolbox.Configuration
 			result = null;
 			if (value is null) return false;
 
-			var str = value.ToString() ?? string.Empty;
+			var str = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
 
 			if (targetType == typeof(string))
 			{
