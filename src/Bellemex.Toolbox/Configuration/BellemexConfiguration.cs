@@ -158,7 +158,7 @@ namespace Bellemex.Toolbox.Configuration
 		public T GetRequiredValue<T>(string name)
 		{
 			var value = GetValue<T>(name);
-			if (value is null || (value is string s && string.IsNullOrEmpty(s)) || GetValue<string>(name) is null)
+			if (value is null || (value is string s && string.IsNullOrEmpty(s)) || (typeof(T).IsValueType && GetValue<string>(name) is null))
 			{
 				throw new BellemexConfigurationException($"Required configuration value '{name}' was not found.");
 			}
