@@ -424,12 +424,10 @@ namespace Bellemex.Toolbox.Configuration
 			var result = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 			foreach (var kvp in dict)
 			{
-				var normalizedKey = kvp.Key?.ToString() ?? string.Empty;
-
 				// Handle nested dictionaries
 				if (kvp.Value is Dictionary<string, object> nestedDict)
 				{
-					result[normalizedKey] = NormalizeDictionaryKeys(nestedDict);
+					result[kvp.Key] = NormalizeDictionaryKeys(nestedDict);
 				}
 				// Handle YamlDotNet-specific dictionary types
 				else if (kvp.Value is IDictionary dictionary)
@@ -455,15 +453,15 @@ namespace Bellemex.Toolbox.Configuration
 							nestedResult[entryKey] = entryValue;
 						}
 					}
-					result[normalizedKey] = nestedResult;
+					result[kvp.Key] = nestedResult;
 				}
 				else if (kvp.Value is IList list)
 				{
-					result[normalizedKey] = NormalizeList(list);
+					result[kvp.Key] = NormalizeList(list);
 				}
 				else
 				{
-					result[normalizedKey] = kvp.Value ?? string.Empty;
+					result[kvp.Key] = kvp.Value ?? string.Empty;
 				}
 			}
 			return result;
